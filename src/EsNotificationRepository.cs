@@ -239,12 +239,12 @@ public class EsNotificationRepository(
         {
             // Matching on the .keyword subfield compares the whole owner id rather than analyzed
             // tokens.
-            queryContainer &= new MatchQuery().Query(model.OwnerId).Field(Infer.Field<NotificationEntity>(x => x.OwnerId.Suffix("keyword")));
+            queryContainer &= new MatchQuery() { Field = Infer.Field<NotificationEntity>(x => x.OwnerId.Suffix("keyword")), Query = model.OwnerId };
         }
 
         if (!string.IsNullOrWhiteSpace(model.SenderId))
         {
-            queryContainer &= new MatchQuery().Query(model.SenderId).Field(Infer.Field<NotificationEntity>(x => x.CreatedByUserId.Suffix("keyword")));
+            queryContainer &= new MatchQuery() { Field = Infer.Field<NotificationEntity>(x => x.CreatedByUserId.Suffix("keyword")), Query = model.SenderId };
         }
 
         if (model.Id != null)
@@ -274,7 +274,7 @@ public class EsNotificationRepository(
 
         if (!string.IsNullOrWhiteSpace(model.ObjectId))
         {
-            queryContainer &= new MatchQuery().Query(model.ObjectId).Field(Infer.Field<NotificationEntity>(x => x.ObjectId.Suffix("keyword")));
+            queryContainer &= new MatchQuery() { Field = Infer.Field<NotificationEntity>(x => x.ObjectId.Suffix("keyword")), Query = model.ObjectId };
         }
 
         if (model.IsRead != null)

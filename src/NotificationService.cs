@@ -1,0 +1,8 @@
+namespace GALREVAN.NotificationService.Business;
+
+/// <summary>
+/// The log category of the notification back end.
+/// </summary>
+public class NotificationService
+{
+}
