@@ -76,7 +76,7 @@ public class EsNotificationRepository(
 
         var indexName = BuildIndexName(setting) ?? "";
         var esClient = await BuildClient(setting);
-        var queryContainer = BuildQueryContainer(applicationId, queryModel);
+        var queryContainer = BuildQueryContainer(applicationId, queryModel ?? new NotificationQueryModel());
 
         var request = new SearchRequest<NotificationEntity>(indexName)
         {
@@ -93,6 +93,9 @@ public class EsNotificationRepository(
                     Order = SortOrder.Descending,
                 }
             },
+            // Elasticsearch returns 10 hits unless a size is given; 10000 is the most that one search
+            // may return by default (index.max_result_window).
+            Size = 10000,
         };
 
         var queryResult = await esClient.SearchAsync<NotificationEntity>(request);
@@ -214,11 +217,17 @@ public class EsNotificationRepository(
         var notifications = await ListAllAsync(applicationId, queryModel);
 
         var lsId = notifications.Select(x => x.Id);
+        // NEST refuses to build a bulk delete of no ids, so a query that matches nothing ends here.
+        if (!lsId.Any())
+        {
+            return notifications;
+        }
 
         // Only the Id is set on these entities because the delete needs nothing else.
-        await esClient.DeleteManyAsync(lsId.Select(x => new NotificationEntity() { Id = x }));
+        var response = await esClient.DeleteManyAsync(lsId.Select(x => new NotificationEntity() { Id = x }));
 
-        return notifications;
+        // Only the notifications whose delete succeeded are returned as removed.
+        return notifications.Where(x => response.Items.Any(item => item.Id == x.Id && item.IsValid));
     }
 
     /// <summary>
@@ -261,9 +270,9 @@ public class EsNotificationRepository(
 
         if (model.ListId != null && model.ListId.Any())
         {
-            // Ids are joined with spaces into one match query, whose terms are ORed by default, so
-            // a notification matches if its id is any one of the list.
-            queryContainer &= new MatchQuery() { Field = Infer.Field<NotificationEntity>(x => x.Id), Query = string.Join(" ", model.ListId) };
+            // The keyword subfield holds each whole id, so a notification matches if its id is any
+            // one of the list.
+            queryContainer &= new TermsQuery() { Field = Infer.Field<NotificationEntity>(x => x.Id.Suffix("keyword")), Terms = model.ListId.Select(x => (object)x.ToString()) };
         }
 
         // A state cast to -1 or below means "any state" and adds no filter.

@@ -198,12 +198,12 @@ public class NotificationRepository : ElasticSearchServiceBase, INotificationRep
         if (model.ListId != null && model.ListId.Any())
         {
 
-            // Ids are joined with spaces into one match query, so a document matching any listed
-            // id passes this clause.
-            queryContainer = queryContainer && new MatchQuery
+            // The keyword subfield holds each whole id, so a document whose id is any listed id
+            // passes this clause.
+            queryContainer = queryContainer && new TermsQuery
             {
-                Field = Infer.Field<NotificationEntity>(x => x.Id),
-                Query = string.Join(" ", model.ListId)
+                Field = Infer.Field<NotificationEntity>(x => x.Id.Suffix("keyword")),
+                Terms = model.ListId.Select(x => (object)x.ToString())
 
             };
 

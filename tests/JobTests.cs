@@ -54,9 +54,10 @@ public class JobTests(StandIn standIn) : RepositoryTests(standIn)
     [Fact]
     public async Task List_all_returns_every_match_newest_first()
     {
-        await Save(new() { Title = "b", CreatedAt = Day.AddHours(1) }, new() { Title = "c", CreatedAt = Day.AddDays(1) },
-            new() { Title = "a", CreatedAt = Day });
-        Assert.Equal("c,b,a", Titles(await Repository.ListAllAsync(App, new())));
+        // More than the 10 hits that Elasticsearch returns by default, saved oldest first.
+        await Save(Enumerable.Range(0, 12).Select(i => new NotificationEntity { Title = $"{i}", CreatedAt = Day.AddHours(i) }).ToArray());
+        Assert.Equal("11,10,9,8,7,6,5,4,3,2,1,0", Titles(await Repository.ListAllAsync(App, new())));
+        Assert.Equal(12, (await Repository.ListAllAsync(App, null))!.Count());
     }
 
     [Fact]
@@ -75,5 +76,6 @@ public class JobTests(StandIn standIn) : RepositoryTests(standIn)
         var deleted = await Repository.DeleteManyAsync(App, new NotificationQueryModel { OwnerId = "u1" });
         Assert.Equal("a,b", string.Join(",", deleted.Select(n => n.Title).Order()));
         Assert.Equal("c", Titles(await Repository.ListAllAsync(App, new())));
+        Assert.Empty(await Repository.DeleteManyAsync(App, new NotificationQueryModel { OwnerId = "u1" }));
     }
 }

@@ -28,7 +28,8 @@ public class QueryTests(StandIn standIn) : RepositoryTests(standIn)
     [InlineData("FullTextSearch", "a,c")]
     public async Task Each_filter_keeps_exactly_its_matches(string filter, string expected)
     {
-        // b's id differs from a's in its last part only, and its owner, sender and object start with a's.
+        // b's id differs from a's in its last part only, as does the second id of the ListId filter, and
+        // b's owner, sender and object start with a's.
         await Save(
             new NotificationEntity
             {
@@ -55,7 +56,7 @@ public class QueryTests(StandIn standIn) : RepositoryTests(standIn)
             "SenderId" => new NotificationQueryModel { SenderId = "s1" },
             "ObjectId" => new NotificationQueryModel { ObjectId = "o1" },
             "Id" => new NotificationQueryModel { Id = Guid.Parse(IdA) },
-            "ListId" => new NotificationQueryModel { ListId = [Guid.Parse(IdC), Guid.NewGuid()] },
+            "ListId" => new NotificationQueryModel { ListId = [Guid.Parse(IdC), Guid.Parse("5f0c2a9e-1b7d-4c3a-8e6f-111111111111")] },
             "State" => new NotificationQueryModel { State = NotificationState.New },
             "AnyState" => new NotificationQueryModel { State = NotificationState.All },
             "IsRead" => new NotificationQueryModel { IsRead = true },

@@ -40,7 +40,7 @@ public static class ElasticSearchStandIn
                     var indexName = (string?)meta!["_index"] ?? pathIndex!;
                     var id = (string)meta["_id"]!;
                     var index = Index(indexName);
-                    var item = new JsonObject { ["_index"] = indexName, ["_id"] = id };
+                    var item = new JsonObject { ["_index"] = indexName, ["_type"] = "_doc", ["_id"] = id };
                     if (action == "delete")
                     {
                         var found = index.Remove(id);

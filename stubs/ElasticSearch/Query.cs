@@ -20,6 +20,9 @@ public static class Query
             case "term":
                 var (termField, term) = body!.AsObject().First();
                 return JsonNode.DeepEquals(Field(document, termField), term!["value"]);
+            case "terms":
+                var (termsField, terms) = body!.AsObject().First();
+                return terms!.AsArray().Any(value => Match(document, termsField, Text(value), true));
             case "range":
                 var (rangeField, range) = body!.AsObject().First();
                 // Both bounds are days, so the value is compared by its day and both are inclusive.
