@@ -227,7 +227,8 @@ public class EsNotificationRepository(
         var response = await esClient.DeleteManyAsync(lsId.Select(x => new NotificationEntity() { Id = x }));
 
         // Only the notifications whose delete succeeded are returned as removed.
-        return notifications.Where(x => response.Items.Any(item => item.Id == x.Id && item.IsValid));
+        var removedIds = response.Items.Where(item => item.IsValid).Select(item => item.Id).ToHashSet();
+        return notifications.Where(x => removedIds.Contains(x.Id));
     }
 
     /// <summary>
