@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using GALREVAN.NotificationService.Business.Configs;
 using GALREVAN.NotificationService.Entities;
+using GALREVAN.NotificationService.Enums;
 using GALREVAN.NotificationService.Models;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.ElasticSearch;
@@ -276,8 +277,8 @@ public class EsNotificationRepository(
             queryContainer &= new TermsQuery() { Field = Infer.Field<NotificationEntity>(x => x.Id.Suffix("keyword")), Terms = model.ListId.Select(x => (object)x.ToString()) };
         }
 
-        // A state cast to -1 or below means "any state" and adds no filter.
-        if (model.State != null && (int)model.State.Value > -1)
+        // A state of All or below means "any state" and adds no filter.
+        if (model.State != null && model.State.Value > NotificationState.All)
         {
             queryContainer &= new TermQuery() { Field = Infer.Field<NotificationEntity>(x => x.State), Value = model.State };
         }
