@@ -274,7 +274,7 @@ public class EsNotificationRepository(
         {
             // The keyword subfield holds each whole id, so a notification matches if its id is any
             // one of the list.
-            queryContainer &= new TermsQuery() { Field = Infer.Field<NotificationEntity>(x => x.Id.Suffix("keyword")), Terms = model.ListId.Select(x => (object)x.ToString()) };
+            queryContainer &= new TermsQuery() { Field = Infer.Field<NotificationEntity>(x => x.Id.Suffix("keyword")), Terms = model.ListId.Select(x => x.ToString()) };
         }
 
         // A state of All or below means "any state" and adds no filter.

@@ -203,7 +203,7 @@ public class NotificationRepository : ElasticSearchServiceBase, INotificationRep
             queryContainer = queryContainer && new TermsQuery
             {
                 Field = Infer.Field<NotificationEntity>(x => x.Id.Suffix("keyword")),
-                Terms = model.ListId.Select(x => (object)x.ToString())
+                Terms = model.ListId.Select(x => x.ToString())
 
             };
 
