@@ -26,8 +26,7 @@ public class EsNotificationRepository(
     public async Task<long> GetUnreadNotificationCountByOwnerAsync(Guid applicationId, string ownerId)
     {
         var query = new NotificationQueryModel() { OwnerId = ownerId };
-        var result = await GetUnreadNotificationCountAsync(applicationId, query);
-        return result;
+        return await GetUnreadNotificationCountAsync(applicationId, query);
     }
     /// <summary>
     /// Counts the notifications that match the model and are unread.
@@ -133,8 +132,7 @@ public class EsNotificationRepository(
         };
 
         // The page number and page size come from the query model.
-        var result = await esClient.GetPagedAsync(request, model);
-        return result;
+        return await esClient.GetPagedAsync(request, model);
     }
 
     public virtual async Task<NotificationEntity?> FindAsync(Guid applicationId, string notificationId)
